@@ -1,7 +1,7 @@
 using Prism.Events;
 using Prism.Mvvm;
 using Prism.Regions;
-using Unity.Attributes;
+using Unity;
 
 namespace AudioOutputPlugin.ViewModels
 {

@@ -11,6 +11,8 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using ConnectionInfo = Pelco.Media.RTSP.SDP.ConnectionInfo;
+using TransportType = Pelco.Media.RTSP.TransportType;
 
 namespace AudioOutputPlugin.Services.Rtsp.Server
 {
