@@ -46,6 +46,8 @@ namespace AudioOutputPlugin.Tests
             Assert.Equal(ConnectResult.Ok, await manager.TestCompatibility(Target("127.0.0.2")));
             Assert.Equal(ConnectResult.Unauthorized, await manager.TestCompatibility(Target("127.0.0.2", "wrong")));
             Assert.Equal(ConnectResult.Unsupported, await manager.TestCompatibility(Target("127.0.0.3")));
+            // Nothing answers there: shown as Unknown.
+            Assert.Equal(ConnectResult.Failed, await manager.TestCompatibility(Target("127.0.0.5")));
         }
 
         [Theory]

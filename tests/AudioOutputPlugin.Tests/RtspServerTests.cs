@@ -43,6 +43,8 @@ namespace AudioOutputPlugin.Tests
                 Assert.Equal(NotFound, client.Send(Request(control, SETUP, RtspHeaders.Names.TRANSPORT, transport)).ResponseStatus);
 
                 audio.IsPlaying = true;
+                Assert.Equal(UnsupportedTransport, client.Send(Request(control, SETUP, RtspHeaders.Names.TRANSPORT, "RTP/AVP/TCP;unicast;interleaved=0-1")).ResponseStatus);
+                Assert.Equal(BadRequest, client.Send(Request(control, SETUP, RtspHeaders.Names.TRANSPORT, "RTP/AVP;unicast")).ResponseStatus);
                 var session = client.Send(Request(control, SETUP, RtspHeaders.Names.TRANSPORT, transport)).Session.ID;
                 Assert.Equal(Ok, client.Send(Request(uri, PLAY, RtspHeaders.Names.SESSION, session)).ResponseStatus);
 

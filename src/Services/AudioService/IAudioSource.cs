@@ -7,8 +7,6 @@ namespace AudioOutputPlugin.Services.AudioService
     {
         string FriendlyName { get; }
 
-        bool IsPlaying { get; }
-
         /// <summary>
         /// True for microphones, which show a level and a volume.
         /// </summary>
