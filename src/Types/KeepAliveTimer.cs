@@ -1,3 +1,4 @@
+using NLog;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
@@ -7,6 +8,7 @@ namespace AudioOutputPlugin.Types
     internal class KeepAliveTimer : IDisposable
     {
         #region Private fields
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private Timer _keepAliveTimer;
         private Func<Task> _callback;
         private ushort _timeout;
@@ -51,12 +53,19 @@ namespace AudioOutputPlugin.Types
 
         /// <summary>
         /// The timer is stopped while the callback runs so ticks cannot overlap; null checks allow
-        /// for disposal while awaiting.
+        /// for disposal while awaiting. A failed callback is logged and the timer starts again.
         /// </summary>
         private async void KeepAliveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             _keepAliveTimer?.Stop();
-            await _callback();
+            try
+            {
+                await _callback();
+            }
+            catch (Exception error)
+            {
+                Log.Error(error, "Keep-alive callback threw");
+            }
             _keepAliveTimer?.Start();
         }
 

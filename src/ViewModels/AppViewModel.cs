@@ -62,6 +62,7 @@ namespace AudioOutputPlugin.ViewModels
         private ISettings _settings = null;
         private IPdk _pdk = null;
         private bool _pauseSelectOnSituation = false;
+        private bool _sourcesLoaded = false;
 
         public event EventHandler<NotificationEventArgs> ConnectAudioClick;
         public DelegateCommand DiscoverCamerasCmd { get; }
@@ -155,8 +156,7 @@ namespace AudioOutputPlugin.ViewModels
                 }
             });
 
-            // The view model starts busy; OnLoaded uses this flag to tell the first load, which
-            // builds the source list, from later loads.
+            // The view model starts busy until the first discovery ends.
             IsBusy = true;
         }
         public bool IsBusy
@@ -270,13 +270,13 @@ namespace AudioOutputPlugin.ViewModels
             Log.Debug("Unloaded software");
         }
         /// <summary>
-        /// On the first call, IsBusy is still true from the constructor. That call hooks
-        /// application exit and builds the source list as the None entry, then the microphones,
-        /// then the Add entry last. Later calls only reload situations and subscribe again.
+        /// The first call hooks application exit and builds the source list as the None entry,
+        /// then the microphones, then the Add entry last. Later calls only reload situations and
+        /// subscribe again.
         /// </summary>
         private async void OnLoaded()
         {
-            if (!IsBusy)
+            if (_sourcesLoaded)
             {
                 await _settings.UpdateSituations();
 
@@ -285,6 +285,7 @@ namespace AudioOutputPlugin.ViewModels
             }
             else
             {
+                _sourcesLoaded = true;
                 Application.Current.Exit += delegate (object _, ExitEventArgs __)
                 {
                     // This blocks the exit handler until streams are disconnected and the RTSP
@@ -367,16 +368,22 @@ namespace AudioOutputPlugin.ViewModels
             if (result == true && File.Exists(dlg.FileName))
             {
                 IsBusy = true;
+                try
+                {
+                    var file = new Services.AudioService.Audio.Types.FileItem(dlg.FileName, "");
+                    var audioSource = await _audioSvc.AudioFile(file);
 
-                var file = new Services.AudioService.Audio.Types.FileItem(dlg.FileName, "");
-                var audioSource = await _audioSvc.AudioFile(file);
-
-                // The new file goes just before the last item so that "Add Audio File" stays at
-                // the end. With None, two microphones and Add, Count is 4 and the file is inserted
-                // at index 3.
-                AudioSources.Insert(AudioSources.Count - 1, audioSource);
-                SelectedSource = audioSource;
-
+                    // The new file goes just before the last item so that "Add Audio File" stays at
+                    // the end. With None, two microphones and Add, Count is 4 and the file is
+                    // inserted at index 3.
+                    AudioSources.Insert(AudioSources.Count - 1, audioSource);
+                    SelectedSource = audioSource;
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Failed to load audio file, reason: " + ex.Message);
+                    SelectedSource = AudioSources[0];
+                }
                 IsBusy = false;
             }
             else
@@ -498,35 +505,38 @@ namespace AudioOutputPlugin.ViewModels
                 Task t = Task.Run(async () =>
                 {
                     await _discoverCamsSemaphore.WaitAsync();
-
-                    var target = new ConnectionInfo(new IPEndPoint(IPAddress.Parse(taskCamera.Ip), 80), new NetworkCredential(Utilities.I.SettingsModel.CamUsername, Utilities.I.SettingsModel.CamPassword));
-                    var result = await _clientMgr.TestCompatibility(target);
-
-                    AudioState state = AudioState.Unknown;
-                    switch (result)
+                    try
                     {
-                        case ConnectResult.Ok:
-                            state = AudioState.Supported;
-                            break;
-                        case ConnectResult.Unauthorized:
-                            state = AudioState.Unauthorized;
-                            break;
-                        case ConnectResult.Unsupported:
-                            state = AudioState.Unsupported;
-                            break;
-                        default:
-                            break;
+                        var target = new ConnectionInfo(new IPEndPoint(IPAddress.Parse(taskCamera.Ip), 80), new NetworkCredential(Utilities.I.SettingsModel.CamUsername, Utilities.I.SettingsModel.CamPassword));
+                        var result = await _clientMgr.TestCompatibility(target);
+
+                        AudioState state = AudioState.Unknown;
+                        switch (result)
+                        {
+                            case ConnectResult.Ok:
+                                state = AudioState.Supported;
+                                break;
+                            case ConnectResult.Unauthorized:
+                                state = AudioState.Unauthorized;
+                                break;
+                            case ConnectResult.Unsupported:
+                                state = AudioState.Unsupported;
+                                break;
+                            default:
+                                break;
+                        }
+
+                        Utilities.I.RunOnUi(() =>
+                        {
+                            // CameraModel is bound to the UI, so its state is set on the UI thread.
+                            taskCamera.State = state;
+                        });
                     }
-
-                    Utilities.I.RunOnUi(() =>
+                    finally
                     {
-                        // CameraModel is bound to the UI, so its state is set on the UI thread.
-                        taskCamera.State = state;
-                    });
-
-                    // Release is not in a finally block; an exception in the test skips it and
-                    // lowers the number of free slots from then on.
-                    _discoverCamsSemaphore.Release();
+                        // A failed test still frees its slot.
+                        _discoverCamsSemaphore.Release();
+                    }
                 });
 
                 camTestTasks.Add(t);

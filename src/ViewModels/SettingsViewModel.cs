@@ -2,6 +2,7 @@ using AudioOutputPlugin.Models;
 using AudioOutputPlugin.Services.Rtsp.Server;
 using AudioOutputPlugin.Services.Settings;
 using AudioOutputPlugin.Types;
+using NLog;
 using Pelco.Sys.Aeos.Integration.Interface.Sdk.View;
 using Prism.Commands;
 using System;
@@ -22,6 +23,7 @@ namespace AudioOutputPlugin.ViewModels
     internal class SettingsViewModel : BaseViewModel
     {
         #region Private fields
+        private static Logger Log = LogManager.GetCurrentClassLogger();
         private IRtspServer _rtspServer;
         private ISettings _settings;
         private string _localIp;
@@ -248,15 +250,22 @@ namespace AudioOutputPlugin.ViewModels
             Model.SetAvailableCameras(AvailableCameras.ToList());
             Model.SetAvailableSituations(AvailableSituations.ToList());
             Model.SelectCameraOnSituation = SelectCameraOnSituation;
-            await _settings.SaveSettings(Model);
-            Utilities.I.SettingsUpdatedMsg(string.Empty);
+            try
+            {
+                await _settings.SaveSettings(Model);
+                Utilities.I.SettingsUpdatedMsg(string.Empty);
 
-            // The server is restarted on every save, even if nothing changed.
-            await _rtspServer.Stop();
-            await _rtspServer.Start();
-            LocalIp = _rtspServer.EndPoint.Host;
-            LocalRtspServer = _rtspServer.EndPoint.ToString();
-            RegionManager.RequestNavigate("AppView", "AppView");
+                // The server is restarted on every save, even if nothing changed.
+                await _rtspServer.Stop();
+                await _rtspServer.Start();
+                LocalIp = _rtspServer.EndPoint.Host;
+                LocalRtspServer = _rtspServer.EndPoint.ToString();
+                RegionManager.RequestNavigate("AppView", "AppView");
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Failed to save settings, reason: " + ex.Message);
+            }
             IsBusy = false;
         }
 

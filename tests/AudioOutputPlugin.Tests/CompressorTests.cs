@@ -47,6 +47,12 @@ namespace AudioOutputPlugin.Tests
             var written = File.GetLastWriteTimeUtc(output);
             Assert.Equal(output, await compressor.Compress(input));
             Assert.Equal(written, File.GetLastWriteTimeUtc(output));
+
+            // A file that ffmpeg cannot decode is played as it is, and nothing is cached for it.
+            var broken = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp3");
+            File.WriteAllText(broken, "not audio");
+            Assert.Equal(broken, await compressor.Compress(broken));
+            Assert.False(File.Exists(Path.Combine(cache, await Utilities.I.Md5File(broken) + ".mp3")));
         }
     }
 }

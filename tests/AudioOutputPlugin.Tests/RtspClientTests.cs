@@ -2,7 +2,9 @@ using AudioOutputPlugin.Services.Rtsp.Client;
 using AudioOutputPlugin.Types;
 using Camera;
 using System;
+using System.IO;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -35,6 +37,22 @@ namespace AudioOutputPlugin.Tests
                 await client.StopOnvifBackChannel();
                 Assert.False(client.OnvifBackChannelStarted);
                 Assert.Equal(1, camera.Teardowns);
+            }
+        }
+
+        [Fact]
+        public void KeepAliveGoesOnWhenATickFails()
+        {
+            var ticks = 0;
+            // A timeout of 11 s gives a tick every second.
+            using (var timer = new KeepAliveTimer(() =>
+            {
+                Interlocked.Increment(ref ticks);
+                return Task.FromException(new IOException("unreachable"));
+            }, 11))
+            {
+                timer.Enable();
+                TestEnvironment.WaitFor(() => ticks >= 2, 5000);
             }
         }
     }

@@ -108,7 +108,7 @@ namespace AudioOutputPlugin.Services.Compressor
                 // The file name without its extension is the MD5 hash, because CompressFile names
                 // output files that way.
                 var key = Path.GetFileNameWithoutExtension(filePath);
-                _compressedFiles.Add(value: filePath, key: key);
+                _compressedFiles[key] = filePath;
             }
             return Task.CompletedTask;
         }
@@ -145,10 +145,17 @@ namespace AudioOutputPlugin.Services.Compressor
                     process.StandardOutput.BaseStream.CopyTo(ms);
                 });
 
+                // A file ffmpeg cannot decode caches nothing and is played as it is.
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    return path;
+                }
+
                 ms.Position = 0;
                 newPath = Path.Combine(CompressedFilesDir, $"{hash}.mp3");
                 File.WriteAllBytes(newPath, ms.ToArray());
-                _compressedFiles.Add(value: newPath, key: hash);
+                _compressedFiles[hash] = newPath;
             }
 
             return newPath;

@@ -8,10 +8,9 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Sinks
     class DesktopSink : SinkBase
     {
         /// <summary>
-        /// File name uses only the current second, so captures made in different minutes can
-        /// overwrite each other.
+        /// File name holds the date and time to the second, so captures do not overwrite each other.
         /// </summary>
-        string Desktop => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), $"{DateTime.Now.Second}.AudioOutputPlugin.wav");
+        string Desktop => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), $"{DateTime.Now:yyyyMMddHHmmss}.AudioOutputPlugin.wav");
         WaveFormat _outFormat;
         WaveFileWriter _waveFileWriter;
 
@@ -36,9 +35,9 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Sinks
 
         public override void Stop()
         {
-            // Calling Stop without any buffer having been written hits a null writer.
-            _waveFileWriter.Flush();
-            _waveFileWriter.Dispose();
+            // No writer exists when no buffer was written.
+            _waveFileWriter?.Flush();
+            _waveFileWriter?.Dispose();
             base.Stop();
         }
     }
