@@ -450,17 +450,24 @@ namespace AudioOutputPlugin.ViewModels
             var selectedCameras = SelectedCameras.ToArray();
             if (selectedCameras.Length != 0)
             {
-                var settings = await _settings.GetSettings();
-
-                // Each blacklisted camera is also removed from the visible list, and settings are
-                // saved once after the loop.
-                foreach (var sc in selectedCameras)
+                try
                 {
-                    settings.BlacklistCameras.Add(new BlacklistCameraModel(sc));
-                    Cameras.Remove(sc);
-                }
+                    var settings = await _settings.GetSettings();
 
-                await _settings.SaveSettings(settings);
+                    // Each blacklisted camera is also removed from the visible list, and settings
+                    // are saved once after the loop.
+                    foreach (var sc in selectedCameras)
+                    {
+                        settings.BlacklistCameras.Add(new BlacklistCameraModel(sc));
+                        Cameras.Remove(sc);
+                    }
+
+                    await _settings.SaveSettings(settings);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Failed to blacklist cameras, reason: " + ex.Message);
+                }
             }
             IsBusy = false;
         }
