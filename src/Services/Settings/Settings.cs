@@ -2,6 +2,7 @@ using AudioOutputPlugin.Extensions;
 using AudioOutputPlugin.Models;
 using AudioOutputPlugin.Services.Serenity;
 using AudioOutputPlugin.Services.Serenity.Models;
+using AudioOutputPlugin.Services.Settings.Types;
 using AudioOutputPlugin.Types;
 using NLog;
 using System;
@@ -81,8 +82,8 @@ namespace AudioOutputPlugin.Services.Settings
             if (m.Drivers.Count == 0) {
                 // Default drivers are added only when the model has none, so stored driver choices
                 // are kept.
-                m.Drivers.Add(new DriverModel(true, "Pelco Api", "BFE5B8EA-CD64-47D5-9EC9-B1EDF83A19D0"));
-                m.Drivers.Add(new DriverModel(true, "Onvif", "1DA08275-462D-4D94-9DAF-06B0CAF7A3BC"));
+                m.Drivers.Add(new DriverModel(true, Const.PelcoApiName, Const.PelcoApiId));
+                m.Drivers.Add(new DriverModel(true, Const.OnvifName, Const.OnvifId));
             }
 
             //*********************************************

@@ -57,8 +57,8 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
                 var request = new RtspRequest.Builder()
                     .Uri(target.EndpointUri)
                     .Method(RtspRequest.RtspMethod.DESCRIBE)
-                    .AddHeader(RtspHeaders.Names.ACCEPT, "application/sdp")
-                    .AddHeader("Require", "www.onvif.org/ver20/backchannel")
+                    .AddHeader(RtspHeaders.Names.ACCEPT, Const.Sdp)
+                    .AddHeader(Const.Require, Const.OnvifBackchannel)
                     .Build();
 
                 RtspResponse response = null;
@@ -81,7 +81,7 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
                 {
                     // A sendonly media section is the one the camera receives audio on; if there
                     // is none, there is no back channel to use.
-                    var sendOnly = response.GetBodyAsSdp().MediaDescriptions.FirstOrDefault(md => md.Attributes.FirstOrDefault(a => a.Name == "sendonly") != null);
+                    var sendOnly = response.GetBodyAsSdp().MediaDescriptions.FirstOrDefault(md => md.Attributes.FirstOrDefault(a => a.Name == Const.SendOnly) != null);
                     supported = supported && sendOnly != null;
                 }
             }
@@ -106,8 +106,8 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             RtspRequest request = new RtspRequest.Builder()
                 .Uri(_target.EndpointUri)
                 .Method(RtspRequest.RtspMethod.DESCRIBE)
-                .AddHeader(RtspHeaders.Names.ACCEPT, "application/sdp")
-                .AddHeader("Require", "www.onvif.org/ver20/backchannel")
+                .AddHeader(RtspHeaders.Names.ACCEPT, Const.Sdp)
+                .AddHeader(Const.Require, Const.OnvifBackchannel)
                 .Build();
 
             RtspResponse response = await this.Send(request);
@@ -121,15 +121,15 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             var controlAttribute = string.Empty;
 
             var sendOnlyMediaDescriptor = response.GetBodyAsSdp().MediaDescriptions
-                .FirstOrDefault(md => md.Attributes.FirstOrDefault(a => a.Name == "sendonly") != null);
+                .FirstOrDefault(md => md.Attributes.FirstOrDefault(a => a.Name == Const.SendOnly) != null);
 
             if (sendOnlyMediaDescriptor != null)
             {
                 // The first sendonly section is assumed to carry a control attribute; First throws
                 // if it is missing.
-                controlAttribute = sendOnlyMediaDescriptor.Attributes.First(a => a.Name == "control").Value;
+                controlAttribute = sendOnlyMediaDescriptor.Attributes.First(a => a.Name == Const.Control).Value;
 
-                if (!controlAttribute.Contains("rtsp"))
+                if (!controlAttribute.Contains(Const.Rtsp))
                 {
                     // This is a relative URI, just tack it onto the RTSP URI
                     controlAttribute = response.Headers.First(h => h.Key == RtspHeaders.Names.CONTENT_BASE).Value + controlAttribute;
@@ -146,8 +146,8 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             request = new RtspRequest.Builder()
                 .Uri(new Uri(controlAttribute))
                 .Method(RtspRequest.RtspMethod.SETUP)
-                .AddHeader("Require", "www.onvif.org/ver20/backchannel")
-                .AddHeader(RtspHeaders.Names.TRANSPORT, "RTP/AVP;unicast;")
+                .AddHeader(Const.Require, Const.OnvifBackchannel)
+                .AddHeader(RtspHeaders.Names.TRANSPORT, Const.RtpUnicast)
                 .Build();
 
             response = await this.Send(request);
@@ -166,7 +166,7 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             request = new RtspRequest.Builder()
                 .Uri(_target.EndpointUri)
                 .Method(RtspRequest.RtspMethod.PLAY)
-                .AddHeader("Require", "www.onvif.org/ver20/backchannel")
+                .AddHeader(Const.Require, Const.OnvifBackchannel)
                 .AddHeader(RtspHeaders.Names.SESSION, _sessionId)
                 .Build();
 
@@ -195,7 +195,7 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             var request = new RtspRequest.Builder()
                             .Uri(_target.EndpointUri)
                             .Method(RtspRequest.RtspMethod.TEARDOWN)
-                            .AddHeader("Require", "www.onvif.org/ver20/backchannel")
+                            .AddHeader(Const.Require, Const.OnvifBackchannel)
                             .AddHeader(RtspHeaders.Names.SESSION, _sessionId)
                             .Build();
 
@@ -240,7 +240,7 @@ namespace AudioOutputPlugin.Services.Rtsp.Client
             var request = new RtspRequest.Builder()
                             .Uri(_target.EndpointUri)
                             .Method(RtspRequest.RtspMethod.GET_PARAMETER)
-                            .AddHeader("Require", "www.onvif.org/ver20/backchannel")
+                            .AddHeader(Const.Require, Const.OnvifBackchannel)
                             .AddHeader(RtspHeaders.Names.SESSION, _sessionId)
                             .Build();
 
