@@ -105,8 +105,8 @@ namespace AudioOutputPlugin.ViewModels
             // can-execute check never run on null.
             SelectedCameras = new CameraModel[0];
 
-            CamerasCollection = System.Windows.Data.CollectionViewSource.GetDefaultView(Cameras);
-            CamerasCollection.SortDescriptions.Add(new System.ComponentModel.SortDescription("Name", System.ComponentModel.ListSortDirection.Ascending));
+            CamerasCollection = CollectionViewSource.GetDefaultView(Cameras);
+            CamerasCollection.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
             CamerasCollection.CurrentChanged += CamerasCollection_CurrentChanged;
 
             CloseCmd = new DelegateCommand(OnClose);
@@ -141,7 +141,7 @@ namespace AudioOutputPlugin.ViewModels
             _loaded.Initialized += LoadedService_Loaded;
 
             // Space or P toggles the pause on automatic camera selection.
-            AudioOutputPlugin.Types.Utilities.I.EventAggreator.GetEvent<Events.KeyUpEvent>().Subscribe((key) =>
+            Utilities.I.EventAggreator.GetEvent<KeyUpEvent>().Subscribe((key) =>
             {
                 if (key == Key.Space || key == Key.P)
                 {

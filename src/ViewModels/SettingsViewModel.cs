@@ -113,7 +113,7 @@ namespace AudioOutputPlugin.ViewModels
         #region Public functions
         public SettingsViewModel(IRtspServer rtspServer, ISettings settings)
         {
-            this._rtspServer = rtspServer;
+            _rtspServer = rtspServer;
             _settings = settings;
             BlackListCameras = new ObservableCollection<BlacklistCameraModel>();
             AvailableCameras = new ObservableCollection<CameraModel>();

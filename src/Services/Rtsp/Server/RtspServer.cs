@@ -174,7 +174,7 @@ namespace AudioOutputPlugin.Services.Rtsp.Server
                 .AddFormat(PcmuPayloadType)
                 .AddAttribute(new Pelco.Media.RTSP.SDP.Attribute(AttributeConstants.CONTROL, "audio"))
                 .AddAttribute(new Pelco.Media.RTSP.SDP.Attribute(AttributeConstants.RTP_MAP,
-                        string.Format("{0} {1}/8000", (int)PcmuPayloadType, mediaFormat.Subtype)))
+                        string.Format("{0} {1}/8000", PcmuPayloadType, mediaFormat.Subtype)))
                 .Build();
 
             audio.Connection = ConnectionInfo.CreateBuilder()
