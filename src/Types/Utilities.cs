@@ -29,7 +29,7 @@ namespace AudioOutputPlugin.Types
 
         #region Public properties
         public static Utilities I { get; private set; }
-        public IEventAggregator EventAggreator => Resolve<IEventAggregator>();
+        public IEventAggregator EventAggregator => Resolve<IEventAggregator>();
         private IUnityContainer _container { get; }
 
         public SettingsModel SettingsModel { get; set; }
@@ -133,17 +133,17 @@ namespace AudioOutputPlugin.Types
 
         public void DisplayMsg(string msg = "Loading...")
         {
-            EventAggreator.GetEvent<BannerMessageEvent>().Publish(msg);
+            EventAggregator.GetEvent<BannerMessageEvent>().Publish(msg);
         }
 
         public void KeyUpMsg(Key key)
         {
-            EventAggreator.GetEvent<KeyUpEvent>().Publish(key);
+            EventAggregator.GetEvent<KeyUpEvent>().Publish(key);
         }
 
         public void SettingsUpdatedMsg(string settings)
         {
-            EventAggreator.GetEvent<SettingsUpdatedEvent>().Publish(settings);
+            EventAggregator.GetEvent<SettingsUpdatedEvent>().Publish(settings);
         }
 
         public IEnumerable<IPAddress> GetIps()

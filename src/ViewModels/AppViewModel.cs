@@ -141,7 +141,7 @@ namespace AudioOutputPlugin.ViewModels
             _loaded.Initialized += LoadedService_Loaded;
 
             // Space or P toggles the pause on automatic camera selection.
-            Utilities.I.EventAggreator.GetEvent<KeyUpEvent>().Subscribe((key) =>
+            Utilities.I.EventAggregator.GetEvent<KeyUpEvent>().Subscribe((key) =>
             {
                 if (key == Key.Space || key == Key.P)
                 {
@@ -474,7 +474,7 @@ namespace AudioOutputPlugin.ViewModels
         private async void OnClose()
         {
             await OnUnloaded();
-            _pdk.RequestShudown();
+            _pdk.RequestShutdown();
 
             Trace.WriteLine("OnClose complete");
         }

@@ -61,7 +61,7 @@ namespace AudioOutputPlugin.Tests
         public static void PublishAudio(int length)
         {
             var buffer = new ByteBuffer(Enumerable.Repeat((byte)0x7F, length).ToArray(), 0, length, true);
-            Utilities.I.EventAggreator.GetEvent<AudioEvent>().Publish(buffer);
+            Utilities.I.EventAggregator.GetEvent<AudioEvent>().Publish(buffer);
         }
 
         public static void WaitFor(Func<bool> condition, int timeoutMs = 10000)

@@ -10,7 +10,7 @@ namespace AudioOutputPlugin.Services.Pdk
 
         string GetAuthToken();
 
-        void RequestShudown();
+        void RequestShutdown();
 
         void RequestFullScreen();
     }

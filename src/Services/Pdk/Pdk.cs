@@ -24,7 +24,7 @@ namespace AudioOutputPlugin.Services.Pdk
             return _host.AuthToken;
         }
 
-        public void RequestShudown()
+        public void RequestShutdown()
         {
             _host.RequestShutdown();
         }

@@ -14,7 +14,7 @@ namespace AudioOutputPlugin.Services.AudioService.Audio
         bool _isLive;
         string _friendlyName;
         int _liveInputLevel;
-        int _LiveInputVolume;
+        int _liveInputVolume;
 
         public AudioSourceBase()
         {
@@ -78,11 +78,11 @@ namespace AudioOutputPlugin.Services.AudioService.Audio
         {
             get
             {
-                return _LiveInputVolume;
+                return _liveInputVolume;
             }
             set
             {
-                SetProperty(ref _LiveInputVolume, value);
+                SetProperty(ref _liveInputVolume, value);
             }
         }
 

@@ -15,7 +15,7 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Sinks
 
         public override bool WriteBuffer(ByteBuffer buffer)
         {
-            Utilities.I.EventAggreator.GetEvent<AudioEvent>().Publish(buffer);
+            Utilities.I.EventAggregator.GetEvent<AudioEvent>().Publish(buffer);
             return true;
         }
     }

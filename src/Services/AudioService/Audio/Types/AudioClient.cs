@@ -37,7 +37,7 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Types
                 if (_udp != null) return;
 
                 _udp = new UdpClient();
-                Utilities.I.EventAggreator.GetEvent<AudioEvent>().Subscribe(OnAudio);
+                Utilities.I.EventAggregator.GetEvent<AudioEvent>().Subscribe(OnAudio);
             }
         }
 
@@ -45,7 +45,7 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Types
         {
             lock (this)
             {
-                Utilities.I.EventAggreator.GetEvent<AudioEvent>().Unsubscribe(OnAudio);
+                Utilities.I.EventAggregator.GetEvent<AudioEvent>().Unsubscribe(OnAudio);
                 _udp?.Close();
                 _udp = null;
             }
