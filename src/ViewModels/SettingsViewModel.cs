@@ -300,34 +300,34 @@ namespace AudioOutputPlugin.ViewModels
         {
             if (SelectedCamera != null && !string.IsNullOrEmpty(SelectedSituation))
             {
-                CameraSituationModel temp = null;
+                CameraSituationModel cameraSituation = null;
                 try
                 {
                     // First throws when no entry exists for the camera; the empty catch leaves
-                    // temp null so a new entry is created.
-                    temp = CameraSituationList.First(x => x.CameraId == SelectedCamera.Id);
+                    // cameraSituation null so a new entry is created.
+                    cameraSituation = CameraSituationList.First(x => x.CameraId == SelectedCamera.Id);
                 }
                 catch
                 {
                 }
-                if (temp == null)
+                if (cameraSituation == null)
                 {
                     var newSituations = new List<string>();
                     newSituations.Add(SelectedSituation);
-                    temp = new CameraSituationModel(SelectedCamera.Name, SelectedCamera.Id, newSituations);
-                    CameraSituationList.Add(temp);
-                    temp.SelectedSituation = SelectedSituation;
+                    cameraSituation = new CameraSituationModel(SelectedCamera.Name, SelectedCamera.Id, newSituations);
+                    CameraSituationList.Add(cameraSituation);
+                    cameraSituation.SelectedSituation = SelectedSituation;
                     CameraSituationCollection.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
                 }
-                else if(!temp.Situations.Contains(SelectedSituation))
+                else if(!cameraSituation.Situations.Contains(SelectedSituation))
                 {
-                    temp.Situations.Add(SelectedSituation);
-                    temp.SelectedSituation = SelectedSituation;
+                    cameraSituation.Situations.Add(SelectedSituation);
+                    cameraSituation.SelectedSituation = SelectedSituation;
 
                     // Removing and re-adding the same entry makes the collection raise change
                     // notifications, so the view refreshes the edited entry.
-                    CameraSituationList.Remove(temp);
-                    CameraSituationList.Add(temp);
+                    CameraSituationList.Remove(cameraSituation);
+                    CameraSituationList.Add(cameraSituation);
                     CameraSituationCollection.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Ascending));
                 }
             }

@@ -229,15 +229,15 @@ namespace AudioOutputPlugin.Services.Serenity
                     Monitor m = monitors?.First();
 
                     if (m != null && m.MonitorCells.Count > cellNumber) {
-                        MonitorCell p = m.MonitorCells[cellNumber];
+                        MonitorCell cell = m.MonitorCells[cellNumber];
 
                         // Assigning the source the cell already shows would change nothing, so in
                         // that case the cell is sent back to live instead.
-                        if (p.DataSourceId != d.Id) {
-                            p.DataSourceId = d.Id;
+                        if (cell.DataSourceId != d.Id) {
+                            cell.DataSourceId = d.Id;
                         }
                         else {
-                            p.GoToLive();
+                            cell.GoToLive();
                         }
                     }
                     else {
