@@ -76,7 +76,7 @@ namespace AudioOutputPlugin.Types
             _endpoint = endpoint;
         }
 
-        public ConnectionInfo(IPEndPoint endpointUri, NetworkCredential networkCredential) : this(endpointUri)
+        public ConnectionInfo(IPEndPoint endpoint, NetworkCredential networkCredential) : this(endpoint)
         {
             Credentials = networkCredential;
         }

@@ -169,7 +169,7 @@ namespace AudioOutputPlugin.Types
         /// </summary>
         public string GetFirstMacAddress()
         {
-            string macAddresses = string.Empty;
+            string macAddress = string.Empty;
 
             foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up))
             {
@@ -179,17 +179,17 @@ namespace AudioOutputPlugin.Types
                     {
                         if (ipInfo.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            macAddresses = nic.GetPhysicalAddress().ToString();
+                            macAddress = nic.GetPhysicalAddress().ToString();
                             break;
                         }                        
                     }
                 }
 
-                if (!string.IsNullOrEmpty(macAddresses))
+                if (!string.IsNullOrEmpty(macAddress))
                     break;
             }
 
-            return macAddresses;
+            return macAddress;
         }
         #endregion
     }

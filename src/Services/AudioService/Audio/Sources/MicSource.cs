@@ -94,10 +94,10 @@ namespace AudioOutputPlugin.Services.AudioService.Audio.Sources
         {
             UnsignedMixerControl result = null;
             // The device index is used as the mixer id, matching the WaveIn DeviceNumber.
-            var lines = new MixerLine((IntPtr)_device.Idx, 0, MixerFlags.WaveIn);
-            var volumeControls = lines.Controls.Where(ctrl => ctrl.ControlType == MixerControlType.Volume).FirstOrDefault();
+            var line = new MixerLine((IntPtr)_device.Idx, 0, MixerFlags.WaveIn);
+            var volumeControl = line.Controls.Where(ctrl => ctrl.ControlType == MixerControlType.Volume).FirstOrDefault();
 
-            if (volumeControls is UnsignedMixerControl volumeMixer)
+            if (volumeControl is UnsignedMixerControl volumeMixer)
             {
                 result = volumeMixer;
             }
